@@ -1,7 +1,6 @@
 using FenbeRen.One.Claims;
 using FenbeRen.Zero;
 using FenbeRen.Zero.DAL;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.FSharp.Core;
 
 namespace FenbeRen.One.Users;
@@ -15,10 +14,12 @@ public interface IUserClaimsMgmtBiz
 public class UserClaimsMgmtBiz : IUserClaimsMgmtBiz
 {
     private readonly AsZeroDbContext _db;
+    private readonly IUserRepo _userRepo;
 
-    public UserClaimsMgmtBiz(AsZeroDbContext db)
+    public UserClaimsMgmtBiz(AsZeroDbContext db, IUserRepo userRepo)
     {
         _db = db;
+        _userRepo = userRepo;
     }
 
     public Task<FSharpResult<User, BizError>> AddClaimForUserAsync(Input_User_ChangeClaimForUser input) =>
@@ -29,7 +30,7 @@ public class UserClaimsMgmtBiz : IUserClaimsMgmtBiz
 
     private async Task<FSharpResult<User, BizError>> ChangeClaimsAsync(Input_User_ChangeClaimForUser input, Action<IList<ClaimEntity>, ClaimEntity> change)
     {
-        var user = await _db.Users.Include(u => u.Claims).FirstOrDefaultAsync(u => u.Account == input.Account);
+        var user = await _userRepo.LoadUserWithClaimsAsync(input.Account, true);
         if (user is null)
             return FSharpResult<User, BizError>.NewError(new BizError("404", $"找不到账号{input.Account}"));
         var claim = await _db.ClaimEntities.FindAsync(input.ClaimEntityId);

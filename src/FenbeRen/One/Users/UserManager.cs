@@ -44,12 +44,14 @@ public interface IUserManager
 public class UserManager : IUserManager
 {
     private readonly AsZeroDbContext _db;
+    private readonly IUserRepo _userRepo;
     private readonly IRoleQry _roleQry;
     private readonly OneSettings _settings;
 
-    public UserManager(AsZeroDbContext db, IRoleQry roleQry, IOptions<OneSettings> settings)
+    public UserManager(AsZeroDbContext db, IUserRepo userRepo, IRoleQry roleQry, IOptions<OneSettings> settings)
     {
         _db = db;
+        _userRepo = userRepo;
         _roleQry = roleQry;
         _settings = settings.Value;
     }
@@ -75,7 +77,7 @@ public class UserManager : IUserManager
 
     public async Task<IList<Claim>> LoadUserClaimsAsync(string account)
     {
-        var user = await _db.Users.AsNoTracking().Include(u => u.Claims).FirstOrDefaultAsync(u => u.Account == account);
+        var user = await _userRepo.LoadUserWithClaimsAsync(account, false);
         if (user is null)
             return new List<Claim>();
         var owned = user.Claims.Where(c => !c.IsDeleted).ToList();
