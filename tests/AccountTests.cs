@@ -119,6 +119,8 @@ public class AccountTests : ApiTest
         Assert.Equal(HttpStatusCode.BadRequest, bad.StatusCode);
         var good = await PostAsync(client, Admin + $"Account/ResetPassword?token={token}", new { userName = "alice", password = "new" });
         Assert.Equal("Ok", (string)good["case"]!);
+        Assert.Equal("", (string)good["fields"]![0]!["password"]!);
+        Assert.Equal("", (string)good["fields"]![0]!["salt"]!);
         await LoginAsync("alice", "new");
     }
 

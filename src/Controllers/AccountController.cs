@@ -235,7 +235,12 @@ public class AccountController : ControllerBase
         #endregion
         var modifyResult = 
             await _userMgr.ChangePasswordAsync(input.UserName, input.Password);
-        // The raw result is serialised as is, unlike the Resp wrappers the other actions return.
+        // The raw result is serialised, unlike the Resp wrappers the other actions return, with
+        // hash and salt blanked as ChangePassword does.
+        if (modifyResult.IsOk){
+            modifyResult.ResultValue.Password = "";
+            modifyResult.ResultValue.Salt = "";
+        }
         return new JsonResult(modifyResult);
 
     }
