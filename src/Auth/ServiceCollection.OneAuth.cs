@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Security.Claims;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.AspNetCore.Authentication.Cookies;
@@ -26,7 +27,7 @@ namespace FenbeRen.One.WebApi.Auth
         /// Returns null when the account has no claims, so callers can treat it as an unknown or
         /// empty user rather than an identity with no claims.
         /// </summary>
-        public static async Task<System.Security.Claims.ClaimsPrincipal?> LoadClaimsPricipalAsync(this IUserManager userMgr, string account)
+        public static async Task<ClaimsPrincipal?> LoadClaimsPricipalAsync(this IUserManager userMgr, string account)
         {
             var claimsList = await userMgr.LoadUserClaimsAsync(account);
             if (claimsList is null || claimsList.Count == 0)
@@ -36,9 +37,9 @@ namespace FenbeRen.One.WebApi.Auth
 
             // The identity is tagged with the cookie scheme name, which makes it authenticated and
             // usable for cookie sign-in.
-            System.Security.Claims.ClaimsIdentity identity = new System.Security.Claims.ClaimsIdentity(claimsList,
+            ClaimsIdentity identity = new ClaimsIdentity(claimsList,
                 CookieAuthenticationDefaults.AuthenticationScheme);
-            var principal = new System.Security.Claims.ClaimsPrincipal(identity);
+            var principal = new ClaimsPrincipal(identity);
             return principal;
         }
     }
@@ -117,7 +118,7 @@ namespace FenbeRen.One.WebApi.Auth
             oneAuthBuilderAction?.Invoke(oneAuthBuilder);
             // Cookies is the default scheme, so the API key scheme applies only where a policy
             // names it.
-            var authBuilder = services.AddAuthentication("Cookies").AddCookie(opts =>
+            var authBuilder = services.AddAuthentication(CookieAuthenticationDefaults.AuthenticationScheme).AddCookie(opts =>
             {
                 opts.LogoutPath = "/api/sys-admin/Account/logout";
                 opts.Events.OnRedirectToLogin = async (ctx) =>
@@ -151,24 +152,24 @@ namespace FenbeRen.One.WebApi.Auth
             
             services.AddAuthorization(opts =>
             {
-                opts.AddPolicy("Policy_CookieAuth_AndAdmin", pb =>
+                opts.AddPolicy(AuthDefines.Policy_CookieAuthAndAdmin, pb =>
                 {
-                    pb.AddAuthenticationSchemes("Cookies");
+                    pb.AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme);
                     pb.RequireAuthenticatedUser();
                     // Must match the role claim type the cookie identity carries, or the RootAdmin
                     // check never succeeds.
-                    pb.RequireClaim("http://schemas.microsoft.com/ws/2008/06/identity/claims/role",
+                    pb.RequireClaim(ClaimTypes.Role,
                         "RootAdmin");
                 });
                 
-                opts.AddPolicy("Policy_CookieAuth_Or_ApiKeyAuth", pb =>
+                opts.AddPolicy(AuthDefines.Policy_CookieAuthOrApiKeyAuth, pb =>
                 {
-                    pb.AddAuthenticationSchemes("Cookies");
+                    pb.AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme);
                     pb.AddAuthenticationSchemes("CallaViaApiKey.AuthScheme");
                     pb.RequireAuthenticatedUser();
                 });
                 
-                opts.AddPolicy("Policy_Admin_ApiKeyAuth", 
+                opts.AddPolicy(AuthDefines.Policy_AdminApiKeyAuth, 
                     pb =>
                     {
                         pb.AddAuthenticationSchemes("CallaViaApiKey.AuthScheme");
@@ -178,7 +179,7 @@ namespace FenbeRen.One.WebApi.Auth
                         pb.RequireClaim("ApiKeyType", Enum.GetName(typeof(ApiKeyType), ApiKeyType.Admin)!);
                     });
 
-                opts.AddPolicy("Policy_Substation_ApiKeyAuth", pb =>
+                opts.AddPolicy(AuthDefines.Policy_SubstationApiKeyAuth, pb =>
                 {
                     pb.AddAuthenticationSchemes("CallaViaApiKey.AuthScheme");
                     pb.RequireAuthenticatedUser();
@@ -186,17 +187,17 @@ namespace FenbeRen.One.WebApi.Auth
                         Enum.GetName(typeof(ApiKeyType), ApiKeyType.Substation)!);
                 });
 
-                opts.AddPolicy("Policy_SysAdmin", pb =>
+                opts.AddPolicy(AuthDefines.Policy_IsSysAdmin, pb =>
                 {
-                    pb.AddAuthenticationSchemes("Cookies");
+                    pb.AddAuthenticationSchemes(CookieAuthenticationDefaults.AuthenticationScheme);
                     pb.RequireAuthenticatedUser();
                     // Sys-admin rights come from a separate "system" claim, not from the role
                     // claim used by the RootAdmin policy.
-                    pb.RequireClaim("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/system",
+                    pb.RequireClaim(ClaimTypes.System,
                         "SysAdmin");
                 });
                 
-                opts.AddPolicy("Policy_Admin_ApiKeyAuth_Or_SameUser_CookieAuth", pb =>
+                opts.AddPolicy(AuthDefines.Policy_AdminApiKeyAuthOrSameUserCookieAuth, pb =>
                 {
                     // No scheme is listed, so authentication comes from the default cookie scheme
                     // unless the requirement handler checks more.

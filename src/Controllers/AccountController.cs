@@ -1,6 +1,7 @@
 using Itminus.FSharpExtensions;
 using FenbeRen.One.Shared;
 using FenbeRen.One.Users;
+using FenbeRen.One.WebApi.Auth;
 using FenbeRen.One.WebApi.Auth.Authorizatoin.AdminOrSameUser;
 using FenbeRen.Zero.Core;
 using FenbeRen.Zero.Shared;
@@ -40,7 +41,7 @@ public class AccountController : ControllerBase
 
     }
     [HttpGet]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<PagedResp<User>> Users(int current, int pageSize, string account, string code, string name){
         // Zero means "not given", so it becomes page 1. Other values, including negatives, pass
         // through unchanged.
@@ -74,7 +75,7 @@ public class AccountController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> Details(string account){
         if(string.IsNullOrEmpty(account)){
             return ErrorInfo.MakeFieldError("account", "不可为空");
@@ -93,7 +94,7 @@ public class AccountController : ControllerBase
 
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> EnableAccount(string account){
         if(string.IsNullOrEmpty(account))
             return ErrorInfo.MakeFieldError("account", "不可为空"); 
@@ -107,7 +108,7 @@ public class AccountController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> DisableAccount(string account){
         if(string.IsNullOrEmpty(account))
             return ErrorInfo.MakeFieldError("account", "不可为空");
@@ -122,7 +123,7 @@ public class AccountController : ControllerBase
 
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> CreateUser([FromBody] CreateUserParams input){
         if(string.IsNullOrEmpty(input.UserName))
             return ErrorInfo.MakeFieldError(nameof(input.UserName), "不可为空");
@@ -164,7 +165,7 @@ public class AccountController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize(Policy="Policy_CookieAuth_Or_ApiKeyAuth")]
+    [Authorize(Policy=AuthDefines.Policy_CookieAuthOrApiKeyAuth)]
     public async Task<Resp<User>> ChangePassword([FromBody] ChangePasswordParams input){
         if(string.IsNullOrEmpty(input.UserName)){
             return ErrorInfo.MakeFieldError(nameof(input.UserName), "不可为空");    
@@ -257,7 +258,7 @@ public class AccountController : ControllerBase
         if(!authZRes.Succeeded){
             // The admin policy is a fallback here, so a sys admin may edit any profile while other
             // users may edit only their own.
-            var adminCheck = await _authZService.AuthorizeAsync(User, "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' "); 
+            var adminCheck = await _authZService.AuthorizeAsync(User, AuthDefines.Policy_IsSysAdminOrRootAdmin); 
             if(!adminCheck.Succeeded)
                 return ErrorInfo.MakeNew("403", "无此权限");
         }
@@ -267,7 +268,7 @@ public class AccountController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> SetLocalLoginBehavior([FromBody] Input_SetLocalLoginBehavior input){
         if(string.IsNullOrEmpty(input.Account)){
             return ErrorInfo.MakeFieldError(nameof(input.Account), "不可为空");
@@ -281,7 +282,7 @@ public class AccountController : ControllerBase
 
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> AddClaimForUser([FromBody] Input_User_ChangeClaimForUser input){
         if(string.IsNullOrEmpty(input.Account)){
             return ErrorInfo.MakeFieldError(nameof(input.Account), "账号名不可为空");
@@ -296,7 +297,7 @@ public class AccountController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize(Policy="Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy=AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<User>> RemoveClaimForUser([FromBody] Input_User_ChangeClaimForUser input){
          if(string.IsNullOrEmpty(input.Account)){
             return ErrorInfo.MakeFieldError(nameof(input.Account), "账号名不可为空");

@@ -1,4 +1,5 @@
 using FenbeRen.One.ApiKeys;
+using FenbeRen.One.WebApi.Auth;
 using FenbeRen.Zero.Shared;
 using FenbeRen.Zero;
 using FenbeRen.Zero.Core;
@@ -33,7 +34,7 @@ public class ApiKeyController : ControllerBase
     private readonly ILogger<ApiKeyController> _logger;
 
     [HttpGet]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<PagedResp<ApiKey>> Pages(int current, int pageSize, int? id)
     {
         // Zero means the parameter was omitted, so paging defaults to page 1 with 100 rows;
@@ -74,7 +75,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> Details(int id)
     {
         // 0 is the default for a missing id, so it is reported as a field error before any lookup.
@@ -89,7 +90,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> Enable(int id)
     {
         if (id == 0) return ErrorInfo.MakeFieldError(nameof(id), "不可为空");
@@ -99,7 +100,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> Disable(int id)
     {
         if (id == 0) return ErrorInfo.MakeFieldError(nameof(id), "不可为空");
@@ -108,7 +109,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> Create([FromBody]Input_ApiKey_Create input)
     {
         var y = await _apikeyBiz.CreateAsync(input);
@@ -117,7 +118,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> AddClaim([FromBody]Input_ApiKey_ChangeClaim input)
     {
         // Both ids are checked before the business call, so a request missing either never reaches
@@ -129,7 +130,7 @@ public class ApiKeyController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ApiKey>> RemoveClaim([FromBody]Input_ApiKey_ChangeClaim input)
     {
         if (input.ApiKeyId == 0) return ErrorInfo.MakeFieldError(nameof(input.ApiKeyId), "不可为空");

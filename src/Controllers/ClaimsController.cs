@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Mvc;
 
 using Itminus.FSharpExtensions;
 using FenbeRen.One.Claims;
+using FenbeRen.One.WebApi.Auth;
 using FenbeRen.Zero;
 using FenbeRen.Zero.Core;
 using FenbeRen.Zero.Shared;
@@ -30,7 +31,7 @@ public class ClaimsController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<IList<Claim>> All()
     {
         var y = await _claimsRepo.ListAllClaimsAsync();
@@ -38,7 +39,7 @@ public class ClaimsController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<PagedResp<ClaimEntity>> Pages(int current, int pageSize, bool nonRole, string claimType, string claimValue)
     {
         // Paging values go to the repository as received; zero is not replaced with a default
@@ -48,7 +49,7 @@ public class ClaimsController : ControllerBase
             // Soft-deleted claims are always excluded from pages.
             var qq = q.Where(c => !c.IsDeleted);
             // With nonRole set, claims of the standard role claim type are left out.
-            if (nonRole) qq = qq.Where(c => c.ClaimType != "http://schemas.microsoft.com/ws/2008/06/identity/claims/role");
+            if (nonRole) qq = qq.Where(c => c.ClaimType != ClaimTypes.Role);
             // Empty or null filters apply no condition; non-empty ones match by substring.
             if (!string.IsNullOrEmpty(claimType)) qq = qq.Where(c => c.ClaimType.Contains(claimType));
             if (!string.IsNullOrEmpty(claimValue)) qq = qq.Where(c => c.ClaimValue.Contains(claimValue));
@@ -59,7 +60,7 @@ public class ClaimsController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ClaimEntity>> Details(int id)
     {
         // An id of 0 is not rejected up front and simply yields the not-found reply if no entity
@@ -74,7 +75,7 @@ public class ClaimsController : ControllerBase
 
     [HttpPost]
     [Authorize]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ClaimEntity>> Add([FromBody] Input_AddClaimEntity input)
     {
         var y = await _claimsBiz.AddAsync(input);
@@ -84,7 +85,7 @@ public class ClaimsController : ControllerBase
 
     [HttpPost]
     [Authorize]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ClaimEntity>> Remove([FromBody] Input_RemoveClaimEntity input)
     {
         var y = await _claimsBiz.RemoveAsync(input);
@@ -92,7 +93,7 @@ public class ClaimsController : ControllerBase
     }
 
     [HttpPost]
-    [Authorize("Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<ClaimEntity>> Update([FromBody] Input_UpdateClaimEntity input)
     {
         var y = await _claimsBiz.UpdateAsync(input);

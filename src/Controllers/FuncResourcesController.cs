@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.EntityFrameworkCore;
 using FenbeRen.One.FuncResources;
+using FenbeRen.One.WebApi.Auth;
 using FenbeRen.Zero.Core;
 using FenbeRen.Zero.Core.Repo;
 using FenbeRen.Zero.Shared;
@@ -13,7 +14,7 @@ namespace FenbeRen.One.WebApi.Controllers;
 [Area("sys-admin")]
 [Route("api/[area]/[controller]/[action]")]
 [ApiController]
-[Authorize(Policy = "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+[Authorize(Policy = AuthDefines.Policy_IsSysAdminOrRootAdmin)]
 public class FuncResourcesController : ControllerBase
 {
     private readonly IFuncResourceRepo _resourceRepo;

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using FenbeRen.One.Claims;
 using FenbeRen.One.Roles;
+using FenbeRen.One.WebApi.Auth;
 using FenbeRen.Zero.Core;
 using FenbeRen.Zero.Shared;
 
@@ -24,7 +25,7 @@ public class RolesController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize(Policy = "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy = AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<PagedResp<ClaimEntity>> Pages(int current, int pageSize, int? id, string? claimValue)
     {
         // Unlike the function resource pages, any page number below 1, including negatives, is
@@ -44,7 +45,7 @@ public class RolesController : ControllerBase
     }
 
     [HttpGet]
-    [Authorize(Policy = "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy = AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<IList<ClaimEntity>>> Children(int id)
     {
         var r = await _roleQry.ListChildrenAsync(id);
@@ -53,7 +54,7 @@ public class RolesController : ControllerBase
 
     [HttpPost]
     [Authorize]
-    [Authorize(Policy = "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy = AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<IList<ClaimEntity>>> AddChild([FromBody] Input_RoleChild input)
     {
         var r = await _biz.AddRoleClaimAsync(input);
@@ -70,7 +71,7 @@ public class RolesController : ControllerBase
 
     [HttpPost]
     [Authorize]
-    [Authorize(Policy = "Choice: policy='Policy_SysAdmin' |  role='RootAdmin' ")]
+    [Authorize(Policy = AuthDefines.Policy_IsSysAdminOrRootAdmin)]
     public async Task<Resp<IList<ClaimEntity>>> RemoveChild([FromBody] Input_RoleChild input)
     {
         var r = await _biz.RemoveRoleClaimAsync(input);
