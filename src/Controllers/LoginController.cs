@@ -5,6 +5,7 @@ using System.Security.Claims;
 using System.Threading.Tasks;
 using Itminus.FSharpExtensions;
 using Microsoft.AspNetCore.Authentication;
+using Microsoft.AspNetCore.Authentication.Cookies;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Options;
@@ -44,33 +45,33 @@ namespace FenbeRen.One.WebApi.Controllers
             // the same error.
             if (_opts.DisableCardLogin)
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeNew("401", "卡号登录被禁用");
+                return ErrorInfo.MakeNew("401", "卡号登录被禁用");
             }
             if (string.IsNullOrEmpty(input.CardNo))
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeFieldError("CardNo", "卡号不可为空");
+                return ErrorInfo.MakeFieldError("CardNo", "卡号不可为空");
             }
             var validated = await _userMgr.ValidateCardNoAsync(input.CardNo);
             if (validated.IsError)
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeNew("400", validated.ErrorValue);
+                return ErrorInfo.MakeNew("400", validated.ErrorValue);
             }
             var user = validated.ResultValue;
             var account = user.Account;
             // A card that validates still fails when local login is not allowed for the user.
             if (!user.IsLocalLoginAllowed)
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeNew("400", "用户被禁止本地登录");
+                return ErrorInfo.MakeNew("400", "用户被禁止本地登录");
             }
-            var principal = await IUserManagerEx.LoadClaimsPricipalAsync(_userMgr, account);
+            var principal = await _userMgr.LoadClaimsPricipalAsync(account);
             if (principal == null)
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeNew("400", "加载用户凭据错误");
+                return ErrorInfo.MakeNew("400", "加载用户凭据错误");
             }
             // The cookie is issued with a 99 year expiry, so a session effectively lasts until
             // logout or until the cookie is rejected.
             var authprop = new AuthenticationProperties { AllowRefresh = true, ExpiresUtc = DateTimeOffset.UtcNow.AddYears(99) };
-            await HttpContext.SignInAsync("Cookies", principal, authprop);
+            await HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal, authprop);
             var result = new LoginResultDto { Status = true };
             return result.ToSuccessfulResp();
         }
@@ -81,24 +82,24 @@ namespace FenbeRen.One.WebApi.Controllers
         {
             if (string.IsNullOrEmpty(input.UserName))
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeFieldError("UserName", "不可为空");
+                return ErrorInfo.MakeFieldError("UserName", "不可为空");
             }
             if (string.IsNullOrEmpty(input.Password))
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeFieldError("Password", "不可为空");
+                return ErrorInfo.MakeFieldError("Password", "不可为空");
             }
             // Each step runs only when the previous one returned Ok; the first error stops the
             // chain and its message goes into the 400 response.
             var loginResult = await (
                 from validateUser in _userMgr.ValidateUserAsync(input.UserName, input.Password)
-                from checkLocalLoginAllowed in FSharpResultExtensions.ToTask(MapBooleanToResultExtensions.MustTrue(validateUser.IsLocalLoginAllowed, $"用户{input.UserName}不允许本地登录"))
-                from principal in MapNullableToResultExtensions.MapNullableToResult(IUserManagerEx.LoadClaimsPricipalAsync(_userMgr, input.UserName), "无法加载用户凭证")
+                from checkLocalLoginAllowed in validateUser.IsLocalLoginAllowed.MustTrue($"用户{input.UserName}不允许本地登录").ToTask()
+                from principal in _userMgr.LoadClaimsPricipalAsync(input.UserName).MapNullableToResult("无法加载用户凭证")
                 let authprop = new AuthenticationProperties { AllowRefresh = true, ExpiresUtc = DateTimeOffset.UtcNow.AddYears(99) }
-                from _ in Itminus.FSharpExtensions.TaskExtensions.WithOkResult<ValueTuple, string>(HttpContext.SignInAsync("Cookies", principal, authprop), default(ValueTuple))
+                from _ in HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal, authprop).WithOkResult<ValueTuple, string>(default(ValueTuple))
                 select (principal, authprop));
             if (loginResult.IsError)
             {
-                return (Resp<LoginResultDto>)ErrorInfo.MakeNew("400", loginResult.ErrorValue);
+                return ErrorInfo.MakeNew("400", loginResult.ErrorValue);
             }
             var result = new LoginResultDto { Status = true };
             return result.ToSuccessfulResp();
@@ -111,7 +112,7 @@ namespace FenbeRen.One.WebApi.Controllers
         {
             // Signing out only clears the cookie; RedirectUri is set, but the action itself
             // returns 200.
-            await HttpContext.SignOutAsync("Cookies", new AuthenticationProperties { RedirectUri = "/" });
+            await HttpContext.SignOutAsync(CookieAuthenticationDefaults.AuthenticationScheme, new AuthenticationProperties { RedirectUri = "/" });
             return Ok();
         }
 
@@ -160,7 +161,7 @@ namespace FenbeRen.One.WebApi.Controllers
 
         // FAKE IMPL: 
         [HttpGet]
-        [Authorize(AuthenticationSchemes = "Cookies")]
+        [Authorize(AuthenticationSchemes = CookieAuthenticationDefaults.AuthenticationScheme)]
         public PagedResp<NoticeItem> Notices()
         {
             var userId = User.FindFirst(c => c.Type == ClaimTypes.NameIdentifier)?.Value;
