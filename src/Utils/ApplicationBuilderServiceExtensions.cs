@@ -15,8 +15,8 @@ namespace FenbeRen.One.WebApi.Utils
             // Default files must be registered before static files, because it only rewrites a
             // folder request to its index file and the static file middleware then serves the
             // rewritten path.
-            app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = fileprovider, RequestPath = (PathString)requestPath });
-            app.UseStaticFiles(new StaticFileOptions { RequestPath = (PathString)requestPath, FileProvider = fileprovider });
+            app.UseDefaultFiles(new DefaultFilesOptions { FileProvider = fileprovider, RequestPath = requestPath });
+            app.UseStaticFiles(new StaticFileOptions { RequestPath = requestPath, FileProvider = fileprovider });
         }
 
         /// [requestPath]: 如 /xxx/, 不需要是个带root的绝对路径
@@ -25,7 +25,7 @@ namespace FenbeRen.One.WebApi.Utils
         {
             // The physical file provider requires an absolute root path.
             var fileprovider = new PhysicalFileProvider(rootPath);
-            app.ServeStaticAssets(requestPath, (IFileProvider)fileprovider);
+            app.ServeStaticAssets(requestPath, fileprovider);
         }
 
         /// [assembly]: 目标包含静态文件存放在嵌入资源的程序集
@@ -40,13 +40,13 @@ namespace FenbeRen.One.WebApi.Utils
             var resourceNames = assembly.GetManifestResourceNames();
             // Embedded resource names may use '/' or '.' as the folder separator, so both forms
             // are matched; the first match wins and none throws.
-            var _apppath = resourceNames
+            var folderResourceName = resourceNames
                 .FirstOrDefault(res => res.Contains($"{staticFilesFolderName}/") || res.Contains($"{staticFilesFolderName}."))
                 ?? throw new InvalidOperationException($"无法在程序集({assembly.FullName})中找到嵌入资源中包含'{staticFilesFolderName}'文件夹的路径");
             // Cuts the name just after the folder name, e.g. "Web.StaticFiles.index.html" gives
             // root "Web.StaticFiles", so any namespace prefix before the folder is kept.
-            var indexOfappName = _apppath.IndexOf(staticFilesFolderName) + staticFilesFolderName.Length;
-            var embRoot = _apppath.Substring(0, indexOfappName);
+            var indexAfterFolderName = folderResourceName.IndexOf(staticFilesFolderName) + staticFilesFolderName.Length;
+            var embRoot = folderResourceName.Substring(0, indexAfterFolderName);
             var webResourceProvider = new EmbeddedFileProvider(assembly, embRoot);
             return webResourceProvider;
         }

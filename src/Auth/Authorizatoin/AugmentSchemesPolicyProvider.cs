@@ -56,12 +56,12 @@ public class AugmentSchemesPolicyProvider : IAuthorizationPolicyProvider
         // cache.
         return _cache.GetOrAdd(policyName, _ =>
         {
-            var builder = new AuthorizationPolicyBuilder(Array.Empty<string>());
+            var builder = new AuthorizationPolicyBuilder();
             builder.AddRequirements(basePolicy.Requirements.ToArray());
             // This is the union of the base schemes and the registered ones, each added once. For
             // example, base {Cookie} plus registered {Cookie, ApiKey} gives {Cookie, ApiKey}.
-            var __schemes = new HashSet<string>(basePolicy.AuthenticationSchemes.Concat(schemes));
-            foreach (var scheme in __schemes)
+            var allSchemes = new HashSet<string>(basePolicy.AuthenticationSchemes.Concat(schemes));
+            foreach (var scheme in allSchemes)
             {
                 builder.AddAuthenticationSchemes(scheme);
             }
