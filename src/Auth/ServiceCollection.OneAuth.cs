@@ -27,7 +27,7 @@ namespace FenbeRen.One.WebApi.Auth
         /// Returns null when the account has no claims, so callers can treat it as an unknown or
         /// empty user rather than an identity with no claims.
         /// </summary>
-        public static async Task<ClaimsPrincipal?> LoadClaimsPricipalAsync(this IUserManager userMgr, string account)
+        public static async Task<ClaimsPrincipal?> LoadClaimsPrincipalAsync(this IUserManager userMgr, string account)
         {
             var claimsList = await userMgr.LoadUserClaimsAsync(account);
             if (claimsList is null || claimsList.Count == 0)

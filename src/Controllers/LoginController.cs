@@ -63,7 +63,7 @@ namespace FenbeRen.One.WebApi.Controllers
             {
                 return ErrorInfo.MakeNew("400", "用户被禁止本地登录");
             }
-            var principal = await _userMgr.LoadClaimsPricipalAsync(account);
+            var principal = await _userMgr.LoadClaimsPrincipalAsync(account);
             if (principal == null)
             {
                 return ErrorInfo.MakeNew("400", "加载用户凭据错误");
@@ -93,7 +93,7 @@ namespace FenbeRen.One.WebApi.Controllers
             var loginResult = await (
                 from validateUser in _userMgr.ValidateUserAsync(input.UserName, input.Password)
                 from checkLocalLoginAllowed in validateUser.IsLocalLoginAllowed.MustTrue($"用户{input.UserName}不允许本地登录").ToTask()
-                from principal in _userMgr.LoadClaimsPricipalAsync(input.UserName).MapNullableToResult("无法加载用户凭证")
+                from principal in _userMgr.LoadClaimsPrincipalAsync(input.UserName).MapNullableToResult("无法加载用户凭证")
                 let authprop = new AuthenticationProperties { AllowRefresh = true, ExpiresUtc = DateTimeOffset.UtcNow.AddYears(99) }
                 from _ in HttpContext.SignInAsync(CookieAuthenticationDefaults.AuthenticationScheme, principal, authprop).WithOkResult<ValueTuple, string>(default(ValueTuple))
                 select (principal, authprop));

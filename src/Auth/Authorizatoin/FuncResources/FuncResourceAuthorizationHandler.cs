@@ -33,8 +33,8 @@ public class FuncResourceAuthorizationHandler : AuthorizationHandler<FuncResourc
 
         var repo = sp.GetRequiredService<IFuncResourceRepo>();
 
-        var resoruce = await repo.LoadResourceByUniqueNameAsync(requirement.UniqueName);
-        if (resoruce is null)
+        var resource = await repo.LoadResourceByUniqueNameAsync(requirement.UniqueName);
+        if (resource is null)
         {
             // Fail makes the whole authorization fail, even if another handler succeeds for this
             // requirement.
@@ -43,7 +43,7 @@ public class FuncResourceAuthorizationHandler : AuthorizationHandler<FuncResourc
         }
                 
         // pass, if any claim in current user is included in allowed claims
-        var hasRequiredClaims = resoruce.AllowedClaims.Any(c =>
+        var hasRequiredClaims = resource.AllowedClaims.Any(c =>
             context.User.Claims.Any(owned => owned.Type == c.Type && owned.Value == c.Value)
         );
 
